@@ -127,7 +127,7 @@ internal class Program
     internal static IEnumerable<string> SteamLibraryRoots()
     {
         var roots = new List<string>();
-        var steam = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string;
+        var steam = OperatingSystem.IsWindows() ? Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string : null;
         if (!string.IsNullOrWhiteSpace(steam)) roots.Add(steam.Replace('/', '\\'));
         var pf = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
         if (pf is not null) roots.Add(Path.Combine(pf, "Steam"));
@@ -157,3 +157,15 @@ internal class Program
 }
 
 internal record AppSettings(string ApiUrl, string SpoolPath, string DiscordApplicationId);
+
+internal record Frame(string Event, string Game, string? SourceCity, string? DestinationCity, string? Cargo, TelemetryPoint? Point, double DistanceKm, decimal Income, double DamagePercent);
+internal record TelemetryPoint(double X, double Y, double Z, double SpeedKph);
+internal record Trip(Guid ClientTripId, string Game, string SourceCity, string DestinationCity, string Cargo, double DistanceKm, decimal Income, double DamagePercent, DateTimeOffset StartedAt, DateTimeOffset FinishedAt, List<TelemetryPoint> Points);
+internal record PairStart(string PairingId, string Code, DateTimeOffset ExpiresAt);
+internal record PairStatus(string Status, string? Token);
+
+internal static class TokenStore
+{
+    public static string? Load(string path) => File.Exists(path) && File.ReadAllText(path).Trim() is { Length: > 0 } token ? token : null;
+    public static void Save(string path, string token) => File.WriteAllText(path, token);
+}
