@@ -9,7 +9,7 @@ internal sealed class Sandbox : IDisposable
 {
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     public readonly string Folder = Directory.CreateTempSubdirectory("tb").FullName;
-    public readonly string ApiUrl = $"http://127.0.0.1:{new Func<int>(() => { using var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); return ((IPEndPoint)l.LocalEndpoint).Port; })()}/api";
+    public readonly string ApiUrl = $"http://127.0.0.1:{FreePort()}/api";
     private readonly List<Run> runs = [];
     public string State => Path.Combine(Folder, "data", "Selvaza TruckBook");
 
@@ -32,6 +32,13 @@ internal sealed class Sandbox : IDisposable
         Directory.CreateDirectory(State);
         File.WriteAllText(Path.Combine(State, "device.token"), token);
         File.WriteAllText(Path.Combine(Folder, "tokens.txt"), token + "\n");
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     private Run Start(string[] args)
