@@ -67,8 +67,9 @@ internal sealed class Sandbox : IDisposable
         public Run(Process process)
         {
             this.process = process;
-            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            DataReceivedEventHandler append = (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.OutputDataReceived += append;
+            process.ErrorDataReceived += append;
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
         }
