@@ -127,7 +127,7 @@ internal class Program
     internal static IEnumerable<string> SteamLibraryRoots()
     {
         var roots = new List<string>();
-        var steam = OperatingSystem.IsWindows() ? Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string : null;
+        var steam = OperatingSystem.IsWindows() ? Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string : null;
         if (!string.IsNullOrWhiteSpace(steam)) roots.Add(steam.Replace('/', '\\'));
         var pf = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
         if (pf is not null) roots.Add(Path.Combine(pf, "Steam"));
