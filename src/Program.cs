@@ -81,7 +81,7 @@ internal class Program
             }
             throw new InvalidOperationException("De koppelcode is verlopen. Start Selvaza TruckBook opnieuw voor een nieuwe code.");
         }
-        async Task UploadAsync(Trip trip) { try { var response = await http.PostAsJsonAsync("telemetry/trips", trip); response.EnsureSuccessStatusCode(); Console.WriteLine($"Rit {trip.ClientTripId} verzonden."); } catch (Exception e) { await File.AppendAllTextAsync(spoolPath, JsonSerializer.Serialize(trip) + Environment.NewLine); Console.Error.WriteLine("Rit offline bewaard: " + e.Message); return; } try { await FlushSpoolAsync(); } catch (Exception e) { Console.Error.WriteLine("Bewaarde ritten konden niet worden verzonden: " + e.Message); } }
+        async Task UploadAsync(Trip trip) { try { (await http.PostAsJsonAsync("telemetry/trips", trip)).EnsureSuccessStatusCode(); Console.WriteLine($"Rit {trip.ClientTripId} verzonden."); } catch (Exception e) { await File.AppendAllTextAsync(spoolPath, JsonSerializer.Serialize(trip) + Environment.NewLine); Console.Error.WriteLine("Rit offline bewaard: " + e.Message); return; } try { await FlushSpoolAsync(); } catch (Exception e) { Console.Error.WriteLine("Bewaarde ritten konden niet worden verzonden: " + e.Message); } }
         // The response status is not checked and exceptions are swallowed, so live updates never
         // interrupt reading frames.
         async Task SendLiveAsync(Frame frame, Trip trip) { try { await http.PostAsJsonAsync("telemetry/live", new { trip.Game, x = frame.Point!.X, y = frame.Point.Y, z = frame.Point.Z, speed = frame.Point.SpeedKph, source_city = trip.SourceCity, destination_city = trip.DestinationCity, cargo = trip.Cargo }); } catch { } }
